@@ -109,9 +109,9 @@ namespace Elmerex.FlashProgrammer.RfpUtil
         {
             // ECB with no padding encrypts exactly one block per call here. Input that is not a
             // multiple of 16 bytes throws. The key must be 16 bytes to match KeySize 128.
-            SymmetricAlgorithm enc = new AesManaged() { Mode = CipherMode.ECB, KeySize = 128, BlockSize = 128, Padding = PaddingMode.None, Key = key };
+            using SymmetricAlgorithm enc = new AesManaged() { Mode = CipherMode.ECB, KeySize = 128, BlockSize = 128, Padding = PaddingMode.None, Key = key };
 
-            ICryptoTransform transform = enc.CreateEncryptor();
+            using ICryptoTransform transform = enc.CreateEncryptor();
             return transform.TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
         }
 
