@@ -59,8 +59,8 @@ namespace Elmerex.FlashProgrammer.RfpUtil
             cmd.AddHelpOptions(new string[] { "?", "h", "help" });
             var main = cmd.MainCategory;
             // Empty output means nothing is written to disk. Results are still printed.
-            main.Add("output", "Output file path (default: no output)", "").Param("<file>", "");
-            main.Add("nooverwrite", "Disable file overwriting (default: overwrite)", "");
+            main.Add(OptName.Output, "Output file path (default: no output)", "").Param("<file>", "");
+            main.Add(OptName.NoOverwrite, "Disable file overwriting (default: overwrite)", "");
             const string HEX_OR_FILE = "Hexadecimal string or file path (with \"file=\" prefix)";
 
             var genufpk = cmd.MakeSubCategory(OptName.GenUFPK, "Generate UFPK binary file");
@@ -128,8 +128,8 @@ namespace Elmerex.FlashProgrammer.RfpUtil
         static bool Run_genufpk(string categoryName, CommandLineParser cmd)
         {
             string summary = "";
-            string output = cmd.ReadSingleOptionParameterOrDefault("output", "");
-            bool isOverwrite = !cmd.SpecifiedOption("nooverwrite");
+            string output = cmd.ReadSingleOptionParameterOrDefault(OptName.Output, "");
+            bool isOverwrite = !cmd.SpecifiedOption(OptName.NoOverwrite);
 
             // パラメータ取得
             byte[] ufpk = LoadHexData(cmd.ReadSingleOptionParameterOrDefault("ufpk", ""), Key.UFPKSize, true);
@@ -150,8 +150,8 @@ namespace Elmerex.FlashProgrammer.RfpUtil
         static bool Run_genkey(string categoryName, CommandLineParser cmd)
         {
             string summary = "";
-            string output = cmd.ReadSingleOptionParameterOrDefault("output", "");
-            bool isOverwrite = !cmd.SpecifiedOption("nooverwrite");
+            string output = cmd.ReadSingleOptionParameterOrDefault(OptName.Output, "");
+            bool isOverwrite = !cmd.SpecifiedOption(OptName.NoOverwrite);
 
             // パラメータ取得
             string ufpkFile = cmd.ReadSingleOptionParameterOrDefault("ufpk", "");
@@ -213,8 +213,8 @@ namespace Elmerex.FlashProgrammer.RfpUtil
         static bool Run_calcresponse(string categoryName, CommandLineParser cmd)
         {
             string summary = "";
-            string output = cmd.ReadSingleOptionParameterOrDefault("output", "");
-            bool isOverwrite = !cmd.SpecifiedOption("nooverwrite");
+            string output = cmd.ReadSingleOptionParameterOrDefault(OptName.Output, "");
+            bool isOverwrite = !cmd.SpecifiedOption(OptName.NoOverwrite);
 
             // パラメータ取得
             string challengeHex = cmd.ReadSingleOptionParameterOrDefault("challenge", "");
